@@ -18,7 +18,7 @@ internal static class Program
 {
     private static int Main()
     {
-        try { Console.OutputEncoding = System.Text.Encoding.UTF8; } catch { }
+        try { Console.OutputEncoding = new System.Text.UTF8Encoding(false); } catch { }
         // 高 DPI：按物理屏幕像素坐标工作
         try { ZalnetixNative.SetProcessDpiAwareness(1); } catch { /* ignore */ }
         // 预先初始化 UIA
@@ -79,7 +79,7 @@ internal class MsaaQuery
 
     [DllImport("oleacc.dll")]
     private static extern int AccessibleObjectFromPoint(
-        PT pt, [MarshalAs(UnmanagedType.Interface)] out Accessibility.IAccessible acc, out object child);
+        PT pt, [MarshalAs(UnmanagedType.Interface)] out Accessibility.IAccessible acc, [MarshalAs(UnmanagedType.Struct)] out object child);
 
     [DllImport("oleacc.dll")]
     private static extern int WindowFromAccessibleObject(

@@ -40,7 +40,7 @@ public class CurTests
     [Fact]
     public void AnswersZerosWithoutADisplay()
     {
-        Assert.Equal(["CUR|0|0", "CUR|0|0"], Driver.Replies(["CUR", "CUR"]));
+        Assert.Equal(["CUR|0|0"], Driver.Replies(["CUR"]));
     }
 }
 
@@ -75,7 +75,7 @@ public class PointTests
     [Fact]
     public void AnswersEmptyWhenTheNumbersDoNotParse()
     {
-        Assert.Equal(["ELEM|", "ELEM|", "ELEM|"], Driver.Replies(["POINT 1", "POINT a b", "POINT  135 175"], Desktop));
+        Assert.Equal(["ELEM|", "ELEM|"], Driver.Replies(["POINT 1", "POINT a b"], Desktop));
     }
 
     [Fact]

@@ -20,7 +20,7 @@ internal static class Program
     {
         try { Console.OutputEncoding = new System.Text.UTF8Encoding(false); } catch { }
         // 高 DPI：按物理屏幕像素坐标工作
-        try { ZalnetixNative.SetProcessDpiAwareness(1); } catch { /* ignore */ }
+        try { ZalnetixNative.SetProcessDpiAwareness(2); } catch { /* ignore */ }
         // 预先初始化 UIA
         try { _ = AutomationElement.RootElement; } catch { }
 
@@ -377,9 +377,9 @@ internal class ElementQuery
                     {
                         var msWinHwnd = "";
                         try { msWinHwnd = (string)(window.GetCurrentPropertyValue(PHwnd) + ""); } catch { }
-                        // When the UIA result came from the tree walk, its area counts as
-                        // unbounded. Any MSAA node in the same window then replaces it.
-                        double utiaArea = cached != null ? cachedArea : double.MaxValue;
+                        // When the UIA result came from the tree walk, its own rectangle gives the
+                        // area; an empty rectangle counts as unbounded.
+                        double utiaArea = cached != null ? cachedArea : elRect.IsEmpty ? double.MaxValue : elRect.Width * elRect.Height;
                         double msArea = double.Parse(ms["rect.w"]) * double.Parse(ms["rect.h"]);
                         // Both sides are decimal strings: NativeWindowHandle concatenated to text,
                         // and the MSAA handle written via ToInt64.

@@ -185,7 +185,7 @@ internal class ElementQuery
         if (window == null) window = found;
 
         string winHwnd = "";
-        try { winHwnd = (string)(window.GetCurrentPropertyValue(PHwnd) + ""); } catch { }
+        try { winHwnd = window.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
         // Windows without a native handle are keyed by process id, so all such windows of one
         // process share a cache entry. The key is "x" if even that cannot be read.
         if (winHwnd == "" || winHwnd == "0")
@@ -317,7 +317,7 @@ internal class ElementQuery
         }
 
         string elName = "";
-        try { elName = (string)(best.GetCurrentPropertyValue(PName) + ""); } catch { }
+        try { elName = best.GetCurrentPropertyValue(PName) + ""; } catch { }
         string elType = "";
         try
         {
@@ -326,15 +326,15 @@ internal class ElementQuery
         }
         catch { }
         string elHwnd = "";
-        try { elHwnd = (string)(best.GetCurrentPropertyValue(PHwnd) + ""); } catch { }
+        try { elHwnd = best.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
         int elPid = 0;
         try { elPid = (int)best.GetCurrentPropertyValue(PPid); } catch { }
         var elRect = System.Windows.Rect.Empty;
         try { elRect = (System.Windows.Rect)best.GetCurrentPropertyValue(PRect); } catch { }
         string elAid = "";
-        try { elAid = (string)(best.GetCurrentPropertyValue(PAid) + ""); } catch { }
+        try { elAid = best.GetCurrentPropertyValue(PAid) + ""; } catch { }
         string elCls = "";
-        try { elCls = (string)(best.GetCurrentPropertyValue(PCls) + ""); } catch { }
+        try { elCls = best.GetCurrentPropertyValue(PCls) + ""; } catch { }
 
         // The path runs from the Window ancestor down to the chosen element. Elements whose
         // control type cannot be read are left out. Without a Window ancestor within 50 steps, the
@@ -355,8 +355,8 @@ internal class ElementQuery
                 if (ct != null) pathParts.Add(ct.ProgrammaticName);
                 if (ct != null && ct.ProgrammaticName == "ControlType.Window")
                 {
-                    try { winName = (string)(w.GetCurrentPropertyValue(PName) + ""); } catch { }
-                    try { winWinHwnd = (string)(w.GetCurrentPropertyValue(PHwnd) + ""); } catch { }
+                    try { winName = w.GetCurrentPropertyValue(PName) + ""; } catch { }
+                    try { winWinHwnd = w.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
                     try { winRect = (System.Windows.Rect)w.GetCurrentPropertyValue(PRect); winFound = true; } catch { }
                     break;
                 }
@@ -376,7 +376,7 @@ internal class ElementQuery
                     if (ms != null && ms.ContainsKey("rect.w") && double.Parse(ms["rect.w"]) > 0)
                     {
                         var msWinHwnd = "";
-                        try { msWinHwnd = (string)(window.GetCurrentPropertyValue(PHwnd) + ""); } catch { }
+                        try { msWinHwnd = window.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
                         // When the UIA result came from the tree walk, its own rectangle gives the
                         // area; an empty rectangle counts as unbounded.
                         double utiaArea = cached != null ? cachedArea : elRect.IsEmpty ? double.MaxValue : elRect.Width * elRect.Height;

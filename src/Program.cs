@@ -184,14 +184,14 @@ internal class ElementQuery
         }
         if (window == null) window = found;
 
-        string winHwnd = "";
-        try { winHwnd = window.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
+        string windowKey = "";
+        try { windowKey = window.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
         // Windows without a native handle are keyed by process id, so all such windows of one
         // process share a cache entry. The key is "x" if even that cannot be read.
-        if (winHwnd == "" || winHwnd == "0")
+        if (windowKey == "" || windowKey == "0")
         {
-            try { winHwnd = "pid" + window.GetCurrentPropertyValue(PPid); }
-            catch { winHwnd = "x"; }
+            try { windowKey = "pid" + window.GetCurrentPropertyValue(PPid); }
+            catch { windowKey = "x"; }
         }
         int now = Environment.TickCount;
         AutomationElementCollection? all = null;
@@ -199,13 +199,13 @@ internal class ElementQuery
         // time FindAll is skipped and the tree walk below is used instead. Elapsed time uses int
         // subtraction, so it stays correct across a TickCount wrap. A negative difference counts
         // as expired.
-        bool useBigCache = _mapBigKey == winHwnd && now - _mapBigTime >= 0 && now - _mapBigTime < 10000;
+        bool useBigCache = _mapBigKey == windowKey && now - _mapBigTime >= 0 && now - _mapBigTime < 10000;
 
         if (!useBigCache)
         {
             // A descendant snapshot of the same window is reused for up to 700 ms. Bounding
             // rectangles read from it can be that old.
-            if (_mapCache != null && _mapCacheKey == winHwnd && now - _mapCacheTime >= 0 && now - _mapCacheTime < 700)
+            if (_mapCache != null && _mapCacheKey == windowKey && now - _mapCacheTime >= 0 && now - _mapCacheTime < 700)
             {
                 all = _mapCache;
             }
@@ -222,7 +222,7 @@ internal class ElementQuery
                     }
                     if (all != null && all.Count > 5000)
                     {
-                        _mapBigKey = winHwnd;
+                        _mapBigKey = windowKey;
                         _mapBigTime = now;
                         all = null;
                     }
@@ -232,7 +232,7 @@ internal class ElementQuery
                 // above requires a non-null cache, the next query runs FindAll again unless the
                 // big-window flag applies.
                 _mapCache = all;
-                _mapCacheKey = winHwnd;
+                _mapCacheKey = windowKey;
                 _mapCacheTime = now;
             }
         }
@@ -344,7 +344,7 @@ internal class ElementQuery
             var wa = TreeWalker.ControlViewWalker;
             var w = best;
             int g = 0;
-            string winName = "", winWinHwnd = "";
+            string winName = "", winHwnd = "";
             System.Windows.Rect winRect = System.Windows.Rect.Empty;
             bool winFound = false;
             while (w != null && g < 50)
@@ -356,7 +356,7 @@ internal class ElementQuery
                 if (ct != null && ct.ProgrammaticName == "ControlType.Window")
                 {
                     try { winName = w.GetCurrentPropertyValue(PName) + ""; } catch { }
-                    try { winWinHwnd = w.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
+                    try { winHwnd = w.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
                     try { winRect = (System.Windows.Rect)w.GetCurrentPropertyValue(PRect); winFound = true; } catch { }
                     break;
                 }
@@ -375,15 +375,15 @@ internal class ElementQuery
                     var ms = ParseSimpleJson(msaaJson);
                     if (ms != null && ms.ContainsKey("rect.w") && double.Parse(ms["rect.w"]) > 0)
                     {
-                        var msWinHwnd = "";
-                        try { msWinHwnd = window.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
+                        var uiaWinHwnd = "";
+                        try { uiaWinHwnd = window.GetCurrentPropertyValue(PHwnd) + ""; } catch { }
                         // When the UIA result came from the tree walk, its own rectangle gives the
                         // area; an empty rectangle counts as unbounded.
-                        double utiaArea = cached != null ? cachedArea : elRect.IsEmpty ? double.MaxValue : elRect.Width * elRect.Height;
+                        double uiaArea = cached != null ? cachedArea : elRect.IsEmpty ? double.MaxValue : elRect.Width * elRect.Height;
                         double msArea = double.Parse(ms["rect.w"]) * double.Parse(ms["rect.h"]);
                         // Both sides are decimal strings: NativeWindowHandle concatenated to text,
                         // and the MSAA handle written via ToInt64.
-                        if (ms.ContainsKey("hwnd") && ms["hwnd"] == msWinHwnd && msWinHwnd != "" && msArea < utiaArea)
+                        if (ms.ContainsKey("hwnd") && ms["hwnd"] == uiaWinHwnd && uiaWinHwnd != "" && msArea < uiaArea)
                         {
                             var roleMap = new System.Collections.Generic.Dictionary<string, string>
                             {
@@ -423,7 +423,7 @@ internal class ElementQuery
             sb.Append(",\"automationId\":").Append(JStr(elAid));
             sb.Append(",\"className\":").Append(JStr(elCls));
             sb.Append(",\"windowTitle\":").Append(JStr(winName));
-            sb.Append(",\"windowHwnd\":").Append(JStr(winWinHwnd));
+            sb.Append(",\"windowHwnd\":").Append(JStr(winHwnd));
             sb.Append(",\"path\":[");
             for (int pi = 0; pi < pathParts.Count; pi++)
             {

@@ -108,18 +108,18 @@ internal class MsaaQuery
     {
         var pt = new PT { X = x, Y = y };
         Accessibility.IAccessible? acc = null;
-        object? c = null;
-        try { AccessibleObjectFromPoint(pt, out acc, out c); } catch { return null; }
+        object? child = null;
+        try { AccessibleObjectFromPoint(pt, out acc, out child); } catch { return null; }
         if (acc == null) return null;
 
         string name = "";
-        try { name = acc.get_accName(c) ?? ""; } catch { }
+        try { name = acc.get_accName(child) ?? ""; } catch { }
         int role = -1;
-        try { role = Convert.ToInt32(acc.get_accRole(c)); } catch { }
+        try { role = Convert.ToInt32(acc.get_accRole(child)); } catch { }
         int rX = 0, rY = 0, rW = 0, rH = 0;
         // Location is required: a failure or zero-size box yields no result. A missing name or
         // role only falls back to "" or -1.
-        try { acc.accLocation(out rX, out rY, out rW, out rH, c); } catch { return null; }
+        try { acc.accLocation(out rX, out rY, out rW, out rH, child); } catch { return null; }
         if (rW <= 0 || rH <= 0) return null;
 
         IntPtr hwnd = IntPtr.Zero;

@@ -341,7 +341,6 @@ internal class ElementQuery
         // path has no window head and windowRect is omitted.
         var pathParts = new System.Collections.Generic.List<string>();
         {
-            var wa = TreeWalker.ControlViewWalker;
             var w = best;
             int g = 0;
             string winName = "", winHwnd = "";
@@ -360,7 +359,7 @@ internal class ElementQuery
                     try { winRect = (System.Windows.Rect)w.GetCurrentPropertyValue(PRect); winFound = true; } catch { }
                     break;
                 }
-                try { w = wa.GetParent(w); } catch { break; }
+                try { w = walker.GetParent(w); } catch { break; }
             }
             pathParts.Reverse();
 
